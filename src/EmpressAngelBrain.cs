@@ -54,6 +54,8 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
     /// </summary>
     private int targetViewId = -1;
     private Vector3 roamDestination;
+    private EmpressAngelVisuals visuals;
+    private Vector3 lastBodyPosition;
 
     private void Awake()
     {
@@ -64,6 +66,7 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
         enemyHealth = enemy.HasHealth ? enemy.Health : GetComponent<EnemyHealth>();
         enemyRigidbody = enemy.HasRigidbody ? enemy.Rigidbody : GetComponentInChildren<EnemyRigidbody>(true);
         compatibility = GetComponent<Belririx.Empress.WeepingAngel.EmpressAngelController>();
+        visuals = GetComponent<EmpressAngelVisuals>();
 
         // Starts asleep so nothing moves until HandleSpawn runs.
         ResetState(EmpressState.Sleeping, 0f);
@@ -125,6 +128,18 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
     }
 
     public void Update()
+    {
+        UpdateBehaviour();
+
+        // The visuals are posed from the state every frame, whichever branch the behaviour took;
+        // full hunting speed is a move amount of 1.
+        var bodyPosition = GetBodyPosition();
+        var moveAmount = Time.deltaTime > 0f ? Vector3.Distance(bodyPosition, lastBodyPosition) / (HuntSpeed * Time.deltaTime) : 0f;
+        visuals?.ApplyState(state == EmpressState.Holding, state == EmpressState.Striking, compatibility != null && compatibility.ShouldUseClosePose(), moveAmount);
+        lastBodyPosition = bodyPosition;
+    }
+
+    private void UpdateBehaviour()
     {
         if (enemyParent == null || enemy == null)
         {

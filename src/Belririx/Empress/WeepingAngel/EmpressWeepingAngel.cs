@@ -186,6 +186,7 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
         if (componentInChildren2.gameObject.GetComponent<EmpressAngelBrain>() == null)
         {
             componentInChildren2.gameObject.AddComponent<EmpressAngelBrain>().hideFlags = HideFlags.HideAndDontSave;
+            componentInChildren2.gameObject.AddComponent<EmpressAngelVisuals>().hideFlags = HideFlags.HideAndDontSave;
         }
     }
 
