@@ -63,6 +63,18 @@ public class AngelTests : World
     }
 
     [Fact]
+    public void ASightingMakesItsTargetOverTheNearestPlayer()
+    {
+        var nearest = Host.AddPlayer(new Vector3(0f, 0f, 14f), 2);
+        Host.Face(nearest, new Vector3(0f, 0f, 20f));
+        Watch(false);
+        angel.enemy.Vision.onVisionTriggeredPlayer = player;
+        angel.OnVision();
+        RunUntil(() => player.isDisabled);
+        Assert.False(nearest.isDisabled);
+    }
+
+    [Fact]
     public void ANoiseMovesItsRoamButBreaksNoStrike()
     {
         player.isDisabled = true;
