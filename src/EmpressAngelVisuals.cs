@@ -106,9 +106,10 @@ public sealed class EmpressAngelVisuals : MonoBehaviour
         foreach (var renderer in renderers)
         {
             var current = renderer.transform;
-            // Climbs to the ancestor just below this object, then keeps the shallowest one, so the
-            // root covers the whole model; with no renderers this transform is used.
-            while (current.parent != null && current.parent != transform)
+            // Climbs to the ancestor just below this object, or stops at this object when the
+            // renderer is on it, then keeps the shallowest one, so the root covers the whole model;
+            // with no renderers this transform is used.
+            while (current != transform && current.parent != null && current.parent != transform)
             {
                 current = current.parent;
             }

@@ -158,9 +158,13 @@ public class AngelTests : World
     [Fact]
     public void TheModelStaysAtItsBasePoseWhileWatchedAndLungesWhileStriking()
     {
+        // A renderer on the angel's own object poses that object, not the prefab's root.
+        REPOLib.Modules.Enemies.RegisteredEnemies[^1].SpawnObjects[0].GetComponentInChildren<EmpressAngelController>().gameObject.AddComponent<MeshRenderer>();
+        var statue = Host.SpawnAngel(Spawn);
         var model = animator.transform;
         Watch(true);
         Host.Run(2f);
+        Assert.Equal(Spawn, statue.transform.position);
         Assert.Equal(Vector3.zero, model.localPosition);
         Assert.Equal(0f, animator.speed);
 
