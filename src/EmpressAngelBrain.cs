@@ -95,8 +95,8 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
         // Keeps at least 1.2 seconds of pursuit time even if the current timer is shorter.
         stateTimer = Mathf.Max(stateTimer, 1.2f);
 
-        // A strike in progress is never cut short by a fresh sighting.
-        if (state != EmpressState.Striking)
+        // A strike in progress is never cut short by a fresh sighting, nor is the spawn wait.
+        if (state != EmpressState.Striking && state != EmpressState.Spawning)
         {
             ResetState(EmpressState.Pursuing, stateTimer);
         }
