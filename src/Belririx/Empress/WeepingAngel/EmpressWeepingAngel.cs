@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -13,7 +12,7 @@ using REPOLib.Modules;
 using REPOLib.Objects.Sdk;
 using UnityEngine;
 
-[BepInPlugin("Belririx.EmpressWeepingAngel", "Empress Weeping Angel", "1.1.1")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
 public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
 {
@@ -41,14 +40,14 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
     private void RegisterEmpressAngel()
     {
         // The bundle is a file named "angel" in the same folder as the plugin DLL.
-        string text = Path.Combine(Path.GetDirectoryName(base.Info.Location) ?? string.Empty, "angel");
-        if (!File.Exists(text))
+        string bundlePath = Path.Combine(Path.GetDirectoryName(base.Info.Location) ?? string.Empty, "angel");
+        if (!File.Exists(bundlePath))
         {
             base.Logger.LogError("Empress angel bundle was not found next to the plugin DLL.");
             return;
         }
 
-        this.loadedBundle = AssetBundle.LoadFromFile(text);
+        this.loadedBundle = AssetBundle.LoadFromFile(bundlePath);
         if (this.loadedBundle == null)
         {
             base.Logger.LogError("Empress angel bundle failed to load.");
@@ -56,28 +55,28 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
         }
 
         this.loadedBundle.hideFlags = HideFlags.HideAndDontSave;
-        EnemySetup[] source = this.loadedBundle.LoadAllAssets<EnemySetup>();
-        GameObject[] source2 = this.loadedBundle.LoadAllAssets<GameObject>();
-        base.Logger.LogInfo($"Empress bundle loaded with {source.Length} enemy setups and {source2.Length} prefabs.");
+        EnemySetup[] bundleSetups = this.loadedBundle.LoadAllAssets<EnemySetup>();
+        GameObject[] bundlePrefabs = this.loadedBundle.LoadAllAssets<GameObject>();
+        base.Logger.LogInfo($"Empress bundle loaded with {bundleSetups.Length} enemy setups and {bundlePrefabs.Length} prefabs.");
         // Only prefabs carrying an EnemyParent, an Enemy and a PhotonView somewhere in their
         // hierarchy are treated as spawnable; props, effects and other bundled objects are
         // skipped.
-        List<GameObject> list = source2.Where(new Func<GameObject, bool>(IsEnemyPrefab)).ToList();
-        if (list.Count == 0)
+        List<GameObject> enemyPrefabs = bundlePrefabs.Where(IsEnemyPrefab).ToList();
+        if (enemyPrefabs.Count == 0)
         {
             // Listing every asset name helps show what the bundle actually holds when none of its
             // prefabs qualify.
-            string arg = string.Join(", ", this.loadedBundle.GetAllAssetNames());
-            base.Logger.LogError("No enemy prefabs were discovered in the angel bundle. Assets: " + arg);
+            string assetNames = string.Join(", ", this.loadedBundle.GetAllAssetNames());
+            base.Logger.LogError("No enemy prefabs were discovered in the angel bundle. Assets: " + assetNames);
             return;
         }
 
-        for (int i = 0; i < list.Count; i++)
+        for (int i = 0; i < enemyPrefabs.Count; i++)
         {
-            PrepareEnemyPrefab(list[i], i);
+            PrepareEnemyPrefab(enemyPrefabs[i], i);
         }
 
-        this.runtimeSetup = this.BuildRuntimeSetup(source);
+        this.runtimeSetup = this.BuildRuntimeSetup(bundleSetups);
         this.runtimeSetup.hideFlags = HideFlags.HideAndDontSave;
         this.runtimeSetup.name = "Enemy - Empress Angel";
         // Spawn objects are supplied through the content's list of filtered prefabs instead, so
@@ -90,9 +89,9 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
         // reflection; if either field is renamed the static lookup yields null and this call
         // throws.
         SetupField.SetValue(this.enemyContent, this.runtimeSetup);
-        SpawnObjectsField.SetValue(this.enemyContent, list);
+        SpawnObjectsField.SetValue(this.enemyContent, enemyPrefabs);
         Enemies.RegisterEnemy(this.enemyContent);
-        base.Logger.LogInfo($"Empress angel registered with {list.Count} spawn object(s).");
+        base.Logger.LogInfo($"Empress angel registered with {enemyPrefabs.Count} spawn object(s).");
     }
 
     private static bool IsEnemyPrefab(GameObject prefab)
@@ -102,19 +101,19 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
             return false;
         }
 
-        EnemyParent componentInChildren = prefab.GetComponentInChildren<EnemyParent>(true);
-        Enemy componentInChildren2 = prefab.GetComponentInChildren<Enemy>(true);
-        PhotonView componentInChildren3 = prefab.GetComponentInChildren<PhotonView>(true);
-        return componentInChildren != null && componentInChildren2 != null && componentInChildren3 != null;
+        EnemyParent enemyParent = prefab.GetComponentInChildren<EnemyParent>(true);
+        Enemy enemy = prefab.GetComponentInChildren<Enemy>(true);
+        PhotonView photonView = prefab.GetComponentInChildren<PhotonView>(true);
+        return enemyParent != null && enemy != null && photonView != null;
     }
 
     private EnemySetup BuildRuntimeSetup(IReadOnlyList<EnemySetup> bundleSetups)
     {
         // The first non-null bundle setup is used as a template and cloned below, so changes to
         // rarity or spawn objects never touch the asset loaded from the bundle.
-        EnemySetup enemySetup = bundleSetups.FirstOrDefault((EnemySetup setup) => setup != null) ?? CreateFallbackSetup();
-        EnemySetup enemySetup2 = (enemySetup == null) ? CreateFallbackSetup() : UnityEngine.Object.Instantiate(enemySetup);
-        if (enemySetup2.rarityPreset == null)
+        EnemySetup template = bundleSetups.FirstOrDefault(bundleSetup => bundleSetup != null) ?? CreateFallbackSetup();
+        EnemySetup setup = (template == null) ? CreateFallbackSetup() : UnityEngine.Object.Instantiate(template);
+        if (setup.rarityPreset == null)
         {
             // A setup taken from the bundle without a rarity preset gets the same 14 chance the
             // fallback setup uses.
@@ -122,10 +121,10 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
             rarityPreset.hideFlags = HideFlags.HideAndDontSave;
             rarityPreset.name = "Rarity - Empress Angel";
             rarityPreset.chance = 14f;
-            enemySetup2.rarityPreset = rarityPreset;
+            setup.rarityPreset = rarityPreset;
         }
 
-        return enemySetup2;
+        return setup;
     }
 
     private static EnemySetup CreateFallbackSetup()
@@ -149,33 +148,33 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
         prefab.hideFlags = HideFlags.HideAndDontSave;
         // The first prefab keeps the plain name and later ones are numbered from 2, so index 1
         // becomes "EmpressAngelPrefab2".
-        prefab.name = ((index == 0) ? "EmpressAngelPrefab" : $"EmpressAngelPrefab{index + 1}");
-        EnemyParent componentInChildren = prefab.GetComponentInChildren<EnemyParent>(true);
-        Enemy componentInChildren2 = prefab.GetComponentInChildren<Enemy>(true);
-        if (componentInChildren != null)
+        prefab.name = (index == 0) ? "EmpressAngelPrefab" : $"EmpressAngelPrefab{index + 1}";
+        EnemyParent enemyParent = prefab.GetComponentInChildren<EnemyParent>(true);
+        Enemy enemy = prefab.GetComponentInChildren<Enemy>(true);
+        if (enemyParent != null)
         {
-            componentInChildren.enemyName = "Empress Angel";
+            enemyParent.enemyName = "Empress Angel";
         }
 
-        if (componentInChildren2 == null)
+        if (enemy == null)
         {
             return;
         }
 
-        EnemyOnScreen enemyOnScreen = componentInChildren2.GetComponent<EnemyOnScreen>() ?? componentInChildren2.gameObject.AddComponent<EnemyOnScreen>();
+        EnemyOnScreen enemyOnScreen = enemy.GetComponent<EnemyOnScreen>() ?? enemy.gameObject.AddComponent<EnemyOnScreen>();
         // Without a center transform the Enemy's own transform is the base detection point.
-        Transform transform = (componentInChildren2.CenterTransform != null) ? componentInChildren2.CenterTransform : componentInChildren2.transform;
-        Transform transform2 = FindHeadPoint(transform);
+        Transform center = (enemy.CenterTransform != null) ? enemy.CenterTransform : enemy.transform;
+        Transform head = FindHeadPoint(center);
         // A second point is added only when a distinct head point exists, so the enemy can count
         // as on screen when just its upper body is visible.
-        enemyOnScreen.points = ((transform2 != null && transform2 != transform) ? new Transform[]
+        enemyOnScreen.points = (head != null && head != center) ? new Transform[]
         {
-            transform,
-            transform2
+            center,
+            head
         } : new Transform[]
         {
-            transform
-        });
+            center
+        };
         // The on-screen range is raised to at least 28 and never lowered if the prefab already
         // allows more.
         enemyOnScreen.maxDistance = Mathf.Max(enemyOnScreen.maxDistance, 28f);
@@ -183,10 +182,10 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
         // 0.08, so the result always lies in (0, 0.08].
         enemyOnScreen.paddingWidth = Mathf.Min((enemyOnScreen.paddingWidth <= 0f) ? 0.08f : enemyOnScreen.paddingWidth, 0.08f);
         enemyOnScreen.paddingHeight = Mathf.Min((enemyOnScreen.paddingHeight <= 0f) ? 0.08f : enemyOnScreen.paddingHeight, 0.08f);
-        if (componentInChildren2.gameObject.GetComponent<EmpressAngelBrain>() == null)
+        if (enemy.gameObject.GetComponent<EmpressAngelBrain>() == null)
         {
-            componentInChildren2.gameObject.AddComponent<EmpressAngelBrain>().hideFlags = HideFlags.HideAndDontSave;
-            componentInChildren2.gameObject.AddComponent<EmpressAngelVisuals>().hideFlags = HideFlags.HideAndDontSave;
+            enemy.gameObject.AddComponent<EmpressAngelBrain>().hideFlags = HideFlags.HideAndDontSave;
+            enemy.gameObject.AddComponent<EmpressAngelVisuals>().hideFlags = HideFlags.HideAndDontSave;
         }
     }
 
@@ -206,22 +205,22 @@ public sealed class EmpressWeepingAngelPlugin : BaseUnityPlugin
         };
         // The origin is included in its own child list, so it can be matched by name or stay the
         // result when nothing is higher.
-        Transform[] componentsInChildren = origin.GetComponentsInChildren<Transform>(true);
-        foreach (Transform transform in componentsInChildren)
+        Transform[] candidates = origin.GetComponentsInChildren<Transform>(true);
+        foreach (Transform candidate in candidates)
         {
-            string text = transform.name.ToLowerInvariant();
-            if (headTokens.Any(new Func<string, bool>(text.Contains)))
+            string lowerName = candidate.name.ToLowerInvariant();
+            if (headTokens.Any(lowerName.Contains))
             {
-                return transform;
+                return candidate;
             }
         }
 
         Transform result = origin;
-        foreach (Transform transform2 in componentsInChildren)
+        foreach (Transform candidate in candidates)
         {
-            if (transform2.position.y > result.position.y)
+            if (candidate.position.y > result.position.y)
             {
-                result = transform2;
+                result = candidate;
             }
         }
 
@@ -288,7 +287,7 @@ namespace Belririx.Empress.WeepingAngel
 }
 
 namespace Belririx.Empress.WeepingAngel
-    {
+{
     public sealed class EmpressAngelController : MonoBehaviour
     {
         public Vector3 agentDestination = Vector3.zero;
@@ -323,11 +322,11 @@ namespace Belririx.Empress.WeepingAngel
         {
             photonView = GetComponent<PhotonView>();
             enemy = GetComponent<Enemy>();
-            brain = (GetComponent<EmpressAngelBrain>() ?? gameObject.AddComponent<EmpressAngelBrain>());
+            brain = GetComponent<EmpressAngelBrain>() ?? gameObject.AddComponent<EmpressAngelBrain>();
             brain.hideFlags = HideFlags.HideAndDontSave;
             if (sightingSoundSource == null)
             {
-                sightingSoundSource = GetComponentsInChildren<AudioSource>(true).FirstOrDefault<AudioSource>();
+                sightingSoundSource = GetComponentsInChildren<AudioSource>(true).FirstOrDefault();
             }
         }
 
@@ -341,7 +340,7 @@ namespace Belririx.Empress.WeepingAngel
 
             // The scare plays only when this client sees the enemy from within 10 units and the
             // cooldown has run out; each client checks this for its own player.
-            if (enemy != null && sightingTimer <= 0f && sightingSoundSource != null && this.sightingSounds != null && this.sightingSounds.Length != 0 && enemy.HasOnScreen && enemy.OnScreen.OnScreenLocal && enemy.HasPlayerDistance && (float)enemy.PlayerDistance.PlayerDistanceLocal <= 10f)
+            if (enemy != null && sightingTimer <= 0f && sightingSoundSource != null && this.sightingSounds != null && this.sightingSounds.Length != 0 && enemy.HasOnScreen && enemy.OnScreen.OnScreenLocal && enemy.HasPlayerDistance && enemy.PlayerDistance.PlayerDistanceLocal <= 10f)
             {
                 PlaySightingAudio();
             }
@@ -353,7 +352,6 @@ namespace Belririx.Empress.WeepingAngel
             {
                 return;
             }
-
 
             AudioClip audioClip = this.sightingSounds[UnityEngine.Random.Range(0, this.sightingSounds.Length)];
             if (audioClip == null)
@@ -377,7 +375,7 @@ namespace Belririx.Empress.WeepingAngel
             // does not send to itself.
             if (GameManager.Multiplayer())
             {
-                photonView.RPC("AttackImpulseRPC", RpcTarget.Others, Array.Empty<object>());
+                photonView.RPC("AttackImpulseRPC", RpcTarget.Others);
             }
         }
 
@@ -398,7 +396,7 @@ namespace Belririx.Empress.WeepingAngel
             // within the threshold, default 4 units.
             if (enemy != null && (!enemy.HasOnScreen || !enemy.OnScreen.OnScreenAny) && enemy.HasPlayerDistance)
             {
-                return (float)enemy.PlayerDistance.PlayerDistanceClosest <= angelCloseThreshold;
+                return enemy.PlayerDistance.PlayerDistanceClosest <= angelCloseThreshold;
             }
 
             return false;
@@ -425,7 +423,7 @@ namespace Belririx.Empress.WeepingAngel
         public void TargetPlayerRPC(int playerId)
         {
             // The target becomes null when no player's view ID matches.
-            targetPlayer = SemiFunc.PlayerGetList().FirstOrDefault(new Func<PlayerAvatar, bool>(player => player != null && player.photonView != null && player.photonView.ViewID == playerId));
+            targetPlayer = SemiFunc.PlayerGetList().FirstOrDefault(player => player != null && player.photonView != null && player.photonView.ViewID == playerId);
         }
 
         public void OnSpawn()
@@ -444,7 +442,7 @@ namespace Belririx.Empress.WeepingAngel
 
         public void OnVision()
         {
-            brain.HandleVision(((enemy != null) && enemy.HasVision) ? enemy.Vision.onVisionTriggeredPlayer : null);
+            brain.HandleVision((enemy != null && enemy.HasVision) ? enemy.Vision.onVisionTriggeredPlayer : null);
         }
 
         public void OnInvestigate()
