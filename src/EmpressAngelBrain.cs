@@ -1,4 +1,5 @@
 using System.Linq;
+using Belririx.Empress.WeepingAngel;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
@@ -44,7 +45,7 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
     private EnemyOnScreen onScreen;
     private EnemyHealth enemyHealth;
     private EnemyRigidbody enemyRigidbody;
-    private Belririx.Empress.WeepingAngel.EmpressAngelController compatibility;
+    private EmpressAngelController controller;
     private EmpressState state;
     private float stateTimer;
     private float holdTimer;
@@ -65,7 +66,7 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
         onScreen = enemy.HasOnScreen ? enemy.OnScreen : GetComponent<EnemyOnScreen>();
         enemyHealth = enemy.HasHealth ? enemy.Health : GetComponent<EnemyHealth>();
         enemyRigidbody = enemy.HasRigidbody ? enemy.Rigidbody : GetComponentInChildren<EnemyRigidbody>(true);
-        compatibility = GetComponent<Belririx.Empress.WeepingAngel.EmpressAngelController>();
+        controller = GetComponent<EmpressAngelController>();
         visuals = GetComponent<EmpressAngelVisuals>();
 
         // Starts asleep so nothing moves until HandleSpawn runs.
@@ -135,7 +136,7 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
         // full hunting speed is a move amount of 1.
         var bodyPosition = GetBodyPosition();
         var moveAmount = Time.deltaTime > 0f ? Vector3.Distance(bodyPosition, lastBodyPosition) / (HuntSpeed * Time.deltaTime) : 0f;
-        visuals?.ApplyState(state == EmpressState.Holding, state == EmpressState.Striking, compatibility != null && compatibility.ShouldUseClosePose(), moveAmount);
+        visuals?.ApplyState(state == EmpressState.Holding, state == EmpressState.Striking, controller != null && controller.ShouldUseClosePose(), moveAmount);
         lastBodyPosition = bodyPosition;
     }
 
@@ -274,7 +275,7 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
         ResetState(EmpressState.Striking, AttackDuration);
         SyncEnemyTarget(target);
         StopAgent(0.08f);
-        compatibility?.TriggerAttackImpulse();
+        controller?.TriggerAttackImpulse();
     }
 
     private void UpdateStrike(PlayerAvatar target)
@@ -289,9 +290,9 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
             return;
         }
 
-        var lookPoint = GetTargetNavPoint(target);
-        var lookTarget = GetTargetLookPoint(target);
-        RotateMotionAnchor(lookTarget, 18f);
+        var strikePoint = GetTargetNavPoint(target);
+        var lookPoint = GetTargetLookPoint(target);
+        RotateMotionAnchor(lookPoint, 18f);
         if (enemyRigidbody != null)
         {
             enemyRigidbody.OverrideFollowPosition(HoldGraceDuration, 8f, 40f);
@@ -299,18 +300,17 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
         }
 
         var anchor = GetMotionAnchor();
-        var dashTarget = lookPoint;
-        var toTarget = dashTarget - anchor.position;
+        var toTarget = strikePoint - anchor.position;
         if (toTarget.sqrMagnitude > 0.01f)
         {
             // Lunges the anchor toward the target but stops 0.35 units short so it does not land
             // on the player.
-            anchor.position = Vector3.MoveTowards(anchor.position, dashTarget - toTarget.normalized * 0.35f, 8f * Time.deltaTime);
+            anchor.position = Vector3.MoveTowards(anchor.position, strikePoint - toTarget.normalized * 0.35f, 8f * Time.deltaTime);
         }
 
         // The timer counts down from 0.52, so the kill is allowed once it is at or below 0.34,
         // 0.18 seconds in; the extra 0.2 units of range allows for the player stepping back.
-        if (stateTimer <= AttackDuration - AttackResolveDelay && Vector3.Distance(GetBodyPosition(), lookPoint) <= AttackDistance + 0.2f)
+        if (stateTimer <= AttackDuration - AttackResolveDelay && Vector3.Distance(GetBodyPosition(), strikePoint) <= AttackDistance + 0.2f)
         {
             KillTarget(target);
             ResetState(EmpressState.Roaming, 0.4f);
@@ -414,8 +414,8 @@ public sealed class EmpressAngelBrain : MonoBehaviourPunCallbacks
     {
         // Roam points are chosen around the nearest player, so the wandering drifts toward
         // players.
-        var head = FindNearestPlayer();
-        var origin = head != null ? head.playerTransform.position : GetBodyPosition();
+        var nearestPlayer = FindNearestPlayer();
+        var origin = nearestPlayer != null ? nearestPlayer.playerTransform.position : GetBodyPosition();
 
         // RoamAcceleration, 14, is reused here as the maximum search range.
         var levelPoint = SemiFunc.LevelPointGet(origin, 5f, RoamAcceleration);
